@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public class TutorialPanelController : MonoBehaviour
+{
+    public CategoryPanelController categoryPanelController;
+    public PagePanelController[] pagePanelController;
+}
