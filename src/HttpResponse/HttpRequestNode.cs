@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using Telemetry;
 using OpenTelemetry.Trace;
 using OpenTelemetry.Context.Propagation;
+using Debug = UnityEngine.Debug;
 
 public class HttpRequestNode : MonoBehaviour
 {

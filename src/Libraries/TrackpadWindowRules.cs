@@ -341,7 +341,7 @@ public class TrackpadWindowRules : MonoBehaviour
 
 
     activeWindow.boxCollider.enabled = status;
-    for (int i = 0; i < activeWindow.borders.Count; i++)
+    for (int i = 0; i < activeWindow.borders.Length; i++)
     {
       activeWindow.borders[i].GetComponent<BoxCollider>().enabled = status;
     }

@@ -58,7 +58,7 @@ public class LoadWorkspaceController : MonoBehaviour
                 : persistencyManager.gameManager.instantiateWindowController.tutorialWindow;
             var updatedWinVar = persistencyManager.saveWindowController.UpdateProps(windowEntity,
                 workspace, initHttp.workspaces[0].Id,
-                isInitialWindow: false, isWindowlet: false,
+                isInstantiated: false, isDeleted: false,
                 0);
 
             var updateWorkspacePayload = new UpdateWorkspacePayload()

@@ -31,7 +31,7 @@ public class ButtonAppsEntity : MonoBehaviour
             "",
             appName,
             url,
-            windowSize: size
+            size: size
         );
     }
 }

@@ -37,6 +37,9 @@ public class WindowEntity : MonoBehaviour
     public bool isActionWindow;
     public bool isWebviewInitialized = false;
 
+    // How far in front of the camera a window stands
+    public static float cameraOffset = 10f;
+
 
     private void Awake() {
         gameManager = GameObject.FindWithTag("GameManager").GetComponent<GameManager>();

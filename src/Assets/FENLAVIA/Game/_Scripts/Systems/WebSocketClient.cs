@@ -9,6 +9,7 @@ using UnityEngine;
 using System.Collections.Generic;
 using System.Linq;
 using Telemetry;
+using Debug = UnityEngine.Debug;
 
 /// <summary>
 /// WebSocket client for communicating with the server

@@ -1,0 +1,11 @@
+namespace Comm.Request.Payload.Workspace
+{
+    public class GetWorkspacePayload
+    {
+        public GetWorkspace Workspace { get; set; }
+    }
+
+    public class GetWorkspace
+    {
+    }
+}

@@ -1,0 +1,12 @@
+public enum AppInstallationStates
+{
+    Ready,
+    Installing,
+    Installed,
+    Updating,
+    Updated,
+    Failed,
+    InitializingPortfolio,
+    InitializingWindow,
+    Completed
+}

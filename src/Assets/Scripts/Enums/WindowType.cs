@@ -1,0 +1,5 @@
+public enum WindowType
+{
+    App,
+    Portal
+}
