@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net.Http;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using AppStore;
@@ -52,6 +54,20 @@ public abstract class SceneTest : IDisposable
         gameManager = UnityEngine.Object.FindFirstObjectByType<GameManager>();
         Assert.True(Player.PlayUntil(() => !gameManager.splashScreenController.gameObject.activeSelf, 60f), "start-up did not end");
     }
+
+    protected const string PortfolioId = "5d0c5a0e-3f6b-4c57-9a53-0b8f8f6c2a11";
+    protected const string PortalId = "b7e9c2d4-8a1f-4e3b-9c6d-2f5a7e8b1c03";
+
+    // A JSON-RPC call to the server, as another client would make it
+    protected JsonElement Call(string method, object parameters)
+    {
+        using var client = new HttpClient();
+        var body = JsonSerializer.Serialize(new { jsonrpc = "2.0", method, @params = parameters, id = "test" });
+        var response = client.PostAsync(server.Url + "/", new StringContent(body)).Result.Content.ReadAsStringAsync().Result;
+        return JsonDocument.Parse(response).RootElement.GetProperty("result").GetProperty("data");
+    }
+
+    protected JsonElement MainWorkspaceOnServer() => Call("app_get_workspaces", new { workspace = new { } }).GetProperty("workspaces")[0];
 
     protected void Input(params string[] lines)
     {

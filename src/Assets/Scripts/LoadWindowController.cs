@@ -124,8 +124,8 @@ public class LoadWindowController : MonoBehaviour
                                                     offsetTimer += 2.5f;
 
                                                     persistencyManager.gameManager.instantiateWindowController
-                                                        .InstantiateApp(windowWorkspaceId, windowId: "", appId: "",
-                                                            propertyId: propertyId, name: name,
+                                                        .InstantiateApp(windowWorkspaceId, windowId: "", appId: windLetAppId,
+                                                            propertyId: windLetPropertyId, name: name,
                                                             url: wUrl,
                                                             position: wPos,
                                                             size: wSizev, instantiatedAtRuntime: true, isWindowlet: true, isPortal:false);
