@@ -148,7 +148,7 @@ public class TrackpadWindowRules : MonoBehaviour
 
       if (hit.HasValue)
       {
-        windowClicked = hit.Value.collider.transform.parent.parent.gameObject.GetComponent<WindowEntity>()
+        windowClicked = hit.Value.collider.transform.parent.gameObject.GetComponent<WindowEntity>()
           ?? hit.Value.collider.transform.parent.parent.GetComponent<WebviewController>().windowEntity
           ?? hit.Value.collider.transform.GetComponent<WindowEntity>()
           ?? hit.Value.collider.transform.parent.transform.GetChild(0).GetComponent<WindowEntity>();

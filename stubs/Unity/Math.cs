@@ -119,6 +119,7 @@ namespace UnityEngine
         public static float Exp(float f) => (float)Math.Exp(f);
         public static float Tan(float f) => (float)Math.Tan(f);
         public static int Min(int a, int b) => Math.Min(a, b);
+        public static float Min(float a, float b) => Math.Min(a, b);
         public static float Max(float a, float b) => Math.Max(a, b);
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);

@@ -115,12 +115,6 @@ namespace UnityStandIn
                 Time.time += Time.deltaTime;
                 Time.frameCount++;
 
-                Mouse.current.leftButton.NextFrame();
-                Keyboard.current.escapeKey.NextFrame();
-                Mouse.current.scroll = Vector2.zero;
-                EventSystem.pointerOverUI = false;
-                if (now >= waitUntil && lines.TryDequeue(out var line)) Execute(line);
-
                 foreach (var b in Live())
                     if (!b.started)
                     {
@@ -136,6 +130,13 @@ namespace UnityStandIn
                     Physics.Step();
                 }
                 Time.deltaTime = frameDelta;
+
+                // Input is processed after the fixed steps, before Update, as the Input System does by default.
+                Mouse.current.leftButton.NextFrame();
+                Keyboard.current.escapeKey.NextFrame();
+                Mouse.current.scroll = Vector2.zero;
+                EventSystem.pointerOverUI = false;
+                if (now >= waitUntil && lines.TryDequeue(out var line)) Execute(line);
 
                 foreach (var b in Live().Where(b => b.started)) Call(b, "Update");
 

@@ -46,10 +46,10 @@ public class CameraController : MonoBehaviour
         lastZoom = 0f;
     }
 
-    // Keeps the target above the floor
+    // Keeps the target above the floor; from below it, it can only rise
     public Vector3 GetFloorClamp(Vector3 current, Vector3 target)
     {
-        return target.y < floorHeight ? new Vector3(target.x, Mathf.Max(current.y, floorHeight), target.z) : target;
+        return new Vector3(target.x, Mathf.Max(target.y, Mathf.Min(current.y, floorHeight)), target.z);
     }
 
     // Zooming out lands in front of the portal, with room for the zoom

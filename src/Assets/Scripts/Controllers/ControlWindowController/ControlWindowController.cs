@@ -60,13 +60,13 @@ public class ControlWindow : MonoBehaviour
         }			
         else
         {
+            windowEntity.transform.localScale = previousWindowScale;
+            windowEntity.transform.position = previousWindowPosition;
             await gameManager.trackpadWindowRules.ResetTrackpadWindow();
             await gameManager.mouseWindowRules.ResetMouseWindow();
             windowEntity.webviewController.SetWebviewActive(false);
             StartCoroutine(gameManager.trackpadUtilities.SetTrackpadPluginRunningState(true, 0.5f));            
             windowEntity.controlWindow.controlWindowUi.SetDefaultButtons();         
-            windowEntity.transform.localScale = previousWindowScale;
-            windowEntity.transform.position = previousWindowPosition;
         }
         SetUiScale();
     }
