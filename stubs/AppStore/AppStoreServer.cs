@@ -209,7 +209,11 @@ namespace AppStore
                         result = await socket.ReceiveAsync(buffer, context.RequestAborted);
                         text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
                     } while (!result.EndOfMessage);
-                    if (result.MessageType == WebSocketMessageType.Close) break;
+                    if (result.MessageType == WebSocketMessageType.Close)
+                    {
+                        await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+                        break;
+                    }
 
                     var message = JsonNode.Parse(text.ToString());
                     var method = (string)message["method"];
