@@ -66,5 +66,10 @@ public class StartupTests : SceneTest
         Assert.Equal(new[] { true, false, true }, sensitivity.toggles.Select(t => t.isOn));
         Assert.Equal(Color.red, RenderSettings.skybox.GetColor("_GroundColor"));
         Assert.Equal(new Color(0f, 0f, 1f), gameManager.homebarController.themesController.buttons[2].GetComponent<CategoryThemeController>().colorContainer.color);
+
+        // Saving the settings keeps one tutorial window, though two apps have windows
+        Input("slide Settings/SensitivityX 70");
+        PlayUntil(() => MainWorkspaceOnServer().GetProperty("settings")[0].GetProperty("sensitivity")[0].GetSingle() == 70f, "the settings were not saved");
+        Assert.Single(MainWorkspaceOnServer().GetProperty("windows").EnumerateArray(), w => w.GetProperty("id").GetString() == "tutorialguid");
     }
 }

@@ -194,6 +194,12 @@ public class SaveWindowController : MonoBehaviour
                                 });
                             }
                         }
+
+                        // The workspace's windows are added once, whatever the number of apps
+                        if (windowSettings.guid == "tutorialguid")
+                        {
+                            break;
+                        }
                     }
                 }
             }
