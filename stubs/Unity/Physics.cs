@@ -113,14 +113,14 @@ namespace UnityEngine
         // Each fixed step: trigger colliders that start, keep or stop overlapping another collider.
         internal static void Step()
         {
-            var colliders = Live().ToList();
+            var bounds = Live().ToDictionary(c => c, c => c.Bounds());
             var now = new HashSet<(Collider, Collider)>();
-            foreach (var trigger in colliders.Where(c => c.isTrigger))
+            foreach (var trigger in bounds.Keys.Where(c => c.isTrigger))
             {
-                var (min, max) = trigger.Bounds();
-                foreach (var other in colliders.Where(c => c.gameObject != trigger.gameObject))
+                var (min, max) = bounds[trigger];
+                foreach (var other in bounds.Keys.Where(c => c.gameObject != trigger.gameObject))
                 {
-                    var (omin, omax) = other.Bounds();
+                    var (omin, omax) = bounds[other];
                     if (min.x <= omax.x && max.x >= omin.x && min.y <= omax.y && max.y >= omin.y && min.z <= omax.z && max.z >= omin.z)
                         now.Add((trigger, other));
                 }
