@@ -65,12 +65,12 @@ namespace AppStore
         public Task WaitForShutdownAsync() => app.WaitForShutdownAsync();
         public Task StopAsync() => app.StopAsync();
 
-        // A new start: only the Main workspace, nothing started, no subscribers.
+        // A new start: only the Main workspace (its id sorts before the program's random ones), nothing started, no subscribers.
         public void Reset()
         {
             lock (gate)
             {
-                workspaces = new List<JsonObject> { NewWorkspace(Guid.NewGuid().ToString(), "Main") };
+                workspaces = new List<JsonObject> { NewWorkspace(Guid.Empty.ToString(), "Main") };
                 startedApps = new HashSet<string>();
                 subscribers.Clear();
                 log.Clear();

@@ -34,6 +34,8 @@ public class HomebarTests : SceneTest
         Start();
         var themes = gameManager.homebarController.themesController;
         var ground = themes.buttons[0].GetComponent<CategoryThemeController>();
+        Assert.Equal("5E5957", ColorUtility.ToHtmlStringRGB(ground.colorContainer.color));
+        Assert.Equal("5E5957", ColorUtility.ToHtmlStringRGB(themes.colorPicker[0].GetComponent<FlexibleColorPicker>().startingColor));
 
         Input("click Themes/Ground");
         Assert.True(themes.colorPicker[0].activeSelf);

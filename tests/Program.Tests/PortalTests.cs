@@ -33,6 +33,12 @@ public class PortalTests : SceneTest
         PlayUntil(() => WorkspaceOnServer(nested.workspaceId) && SavedPortal() != null, "the workspace was not created and the portal saved");
         Assert.Equal(("Portal", nested.workspaceId), (SavedPortal().Text("window_type"), SavedPortal().Text("portal_workspace_id")));
         Assert.Equal(new Vector3(1000f, 0f, 0f), SavedPortal().Vector("portal_workspace_position"));
+
+        // Its camera follows the player at once, and the settings still go to Main
+        Input("slide Settings/SensitivityX 90", "scroll 3");
+        PlayUntil(() => MainWorkspaceOnServer().GetProperty("settings")[0].GetProperty("sensitivity")[0].GetSingle() == 90f, "the settings were not saved to Main");
+        UnityStandIn.Player.Play(1.5f);
+        Assert.Equal(-7f, portal.portalEntity.portalCamera.transform.position.z, 1);
     }
 
     [Fact]

@@ -118,8 +118,10 @@ public static class MainScene
             categoryTheme.colorContainer = Child(button.transform, "Color", typeof(Image)).GetComponent<Image>();
             Child(categoryTheme.colorContainer.transform, "Outline").SetActive(false);
             Child(categoryTheme.colorContainer.transform, "Pressed").SetActive(false);
+            categoryTheme.colorContainer.color = RenderSettings.skybox.GetColor($"_{categories[i]}Color");
 
             GameObject picker = Child(themes.transform, categories[i] + "Picker", typeof(FlexibleColorPicker));
+            picker.GetComponent<FlexibleColorPicker>().startingColor = categoryTheme.colorContainer.color;
             picker.SetActive(false);
             UnityEventTools.AddBoolPersistentListener(button.GetComponent<Button>().onClick, picker.SetActive, true);
             UnityEventTools.AddPersistentListener(picker.GetComponent<FlexibleColorPicker>().onColorChange, categoryTheme.SetThemeColor);

@@ -102,9 +102,18 @@ public class InstantiateWindowController : MonoBehaviour
         // A new portal gets its workspace on the server
         if (portalWorkspaceId == "")
         {
+            StartCoroutine(SetPortalParallax(portalEntity.portalCamera));
             await gameManager.persistencyManager.queueHttpController.QueueCreateWorkspace(windowEntity);
             await gameManager.persistencyManager.queueHttpController.QueueSaveRequest(windowEntity);
         }
+    }
+
+    // A new portal's camera follows the player once its Start has run
+    private IEnumerator SetPortalParallax(PortalCamera portalCamera)
+    {
+        yield return null;
+
+        portalCamera.SetPortalParallax();
     }
 
     public void HideInitialTutorialWindow()
