@@ -474,6 +474,7 @@ public class HttpRequestNode : MonoBehaviour
                 { "error.type", e.GetType().Name },
                 { "error.message", e.Message }
             });
+            throw;
         }
     }
 }

@@ -134,7 +134,7 @@ public class TrackpadWindowRules : MonoBehaviour
       {
         Vector3 smoothedPosition = Vector3.Lerp(activeWindow.rb.position, activeWindow.targetPosition, 1 - Mathf.Exp(-cameraController.scrollDecay * Time.fixedDeltaTime));
         activeWindow.rb.MovePosition(cameraController.GetFloorClamp(activeWindow.rb.position, smoothedPosition));
-        activeWindow.transform.position = cameraController.GetFloorClamp(transform.position, smoothedPosition);
+        activeWindow.transform.position = cameraController.GetFloorClamp(activeWindow.transform.position, smoothedPosition);
       }
     }
   }
@@ -148,10 +148,11 @@ public class TrackpadWindowRules : MonoBehaviour
 
       if (hit.HasValue)
       {
-        windowClicked = hit.Value.collider.transform.parent.gameObject.GetComponent<WindowEntity>()
-          ?? hit.Value.collider.transform.parent.parent.GetComponent<WebviewController>().windowEntity
-          ?? hit.Value.collider.transform.GetComponent<WindowEntity>()
-          ?? hit.Value.collider.transform.parent.transform.GetChild(0).GetComponent<WindowEntity>();
+        windowClicked = hit.Value.collider.transform.parent.gameObject.GetComponent<WindowEntity>();
+        WebviewController webviewController = windowClicked == null ? hit.Value.collider.transform.parent.parent.GetComponent<WebviewController>() : null;
+        if (webviewController != null) windowClicked = webviewController.windowEntity;
+        if (windowClicked == null) windowClicked = hit.Value.collider.transform.GetComponent<WindowEntity>();
+        if (windowClicked == null) windowClicked = hit.Value.collider.transform.parent.transform.GetChild(0).GetComponent<WindowEntity>();
       }
 
       if (windowClicked == null)
@@ -392,7 +393,7 @@ public class TrackpadWindowRules : MonoBehaviour
               activeWindow.transform.position = new Vector3(activeWindow.transform.position.x, activeWindow.transform.position.y, z);
 
               // Move the hit window to the same z position as the active window
-              hit.transform.position = new Vector3(hit.transform.position.x, hit.transform.position.y, hit.transform.position.y + 2);
+              hit.transform.position = new Vector3(hit.transform.position.x, hit.transform.position.y, hit.transform.position.z + 2);
 
               isOverlapped = true;
             }

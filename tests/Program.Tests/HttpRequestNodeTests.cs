@@ -1,4 +1,8 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
 using System.Threading.Tasks;
 using Comm.Request.Payload.App;
 using Comm.Request.Payload.Workspace;
@@ -34,6 +38,18 @@ public class HttpRequestNodeTests : SceneTest
         node._appstoreApiUrl = "http://localhost:1/";
         var unreachable = await Assert.ThrowsAsync<Exception>(() => node.SendJsonRpcRequestAsync("appstore_get_published_apps"));
         Assert.StartsWith("HTTP request failed", unreachable.Message);
+
+        var notJson = new TcpListener(IPAddress.Loopback, 0);
+        notJson.Start();
+        _ = Task.Run(async () =>
+        {
+            using var socket = await notJson.AcceptSocketAsync();
+            await socket.ReceiveAsync(new byte[8192]);
+            await socket.SendAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 8\r\nConnection: close\r\n\r\nnot json"));
+        });
+        node._appstoreApiUrl = $"http://127.0.0.1:{((IPEndPoint)notJson.LocalEndpoint).Port}/";
+        await Assert.ThrowsAnyAsync<JsonException>(() => node.SendJsonRpcRequestAsync("appstore_get_published_apps").WaitAsync(TimeSpan.FromSeconds(10)));
+        notJson.Stop();
     }
 
     [Fact]

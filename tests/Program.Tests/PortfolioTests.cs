@@ -49,8 +49,12 @@ public class PortfolioTests : SceneTest
         UnityStandIn.Player.LoadScene(MainScene.Build);
         gameManager = UnityEngine.Object.FindFirstObjectByType<GameManager>();
         var splash = gameManager.splashScreenController;
-        JsonRpcWebsocketResponse Progress(string status, int percentage) => JsonSerializer.Deserialize<JsonRpcWebsocketResponse>(
-            $"{{\"jsonrpc\":\"2.0\",\"method\":\"download_progress\",\"params\":{{\"subscription\":1,\"result\":{{\"app_name\":\"portfolio\",\"percentage\":{percentage},\"container_version\":\"v.2.1.0\",\"status\":\"{status}\"}}}}}}");
+        JsonRpcWebsocketResponse Progress(string status, int percentage, string version = "\"v.2.1.0\"") => JsonSerializer.Deserialize<JsonRpcWebsocketResponse>(
+            $"{{\"jsonrpc\":\"2.0\",\"method\":\"download_progress\",\"params\":{{\"subscription\":1,\"result\":{{\"app_name\":\"portfolio\",\"percentage\":{percentage},\"container_version\":{version},\"status\":\"{status}\"}}}}}}");
+
+        gameManager.initHttp._webSocketClient.HandleDownloadProgress(Progress("InProgress", 20, "null"));
+        UnityStandIn.Player.Play(0.1f);
+        Assert.Equal(("", "20.00%"), (splash.versionText.text, splash.percentageText.text));
 
         gameManager.initHttp._webSocketClient.HandleDownloadProgress(Progress("InProgress", 40));
         UnityStandIn.Player.Play(0.1f);
@@ -103,7 +107,7 @@ public class PortfolioTests : SceneTest
     {
         var portfolio = SelectedPortfolio();
         Broadcast(Action("open", "Alpha"));
-        Broadcast(Action("open", "Beta"));
+        Broadcast(Action("open", "Beta " + new string('b', 1024))); // longer than the client's receive buffer
         PlayUntil(() => portfolio.actionWindows.Count == 2, "the action windows were not opened");
 
         Broadcast(Action("search"));
@@ -131,11 +135,26 @@ public class PortfolioTests : SceneTest
         {
             await connecting.WaitAsync(TimeSpan.FromSeconds(10));
             await client.SendMessageAsync("{\"jsonrpc\":\"2.0\",\"method\":\"subscribe\",\"params\":{}}");
-            client.SetAutoReconnect(false);
+            await Task.Delay(300);
             client.Disconnect();
+            await Task.Delay(500);
+            client.SetAutoReconnect(false);
             await client.SendMessageAsync("{\"jsonrpc\":\"2.0\",\"method\":\"broadcast\",\"params\":{}}");
             await Task.Delay(300);
             Assert.Equal(new[] { "ws subscribe {}" }, late.Log);
+
+            // Disconnect ends a retry loop, and a later connect goes through
+            client.SetAutoReconnect(true);
+            var unreachable = client.ConnectAsync("ws://127.0.0.1:1/ws");
+            await Task.Delay(300);
+            client.Disconnect();
+            await unreachable.WaitAsync(TimeSpan.FromSeconds(10));
+            await client.ConnectAsync($"ws://127.0.0.1:{port}/ws").WaitAsync(TimeSpan.FromSeconds(10));
+            await client.SendMessageAsync("{\"jsonrpc\":\"2.0\",\"method\":\"subscribe\",\"params\":{}}");
+            client.SetAutoReconnect(false);
+            client.Disconnect();
+            await Task.Delay(300);
+            Assert.Equal(new[] { "ws subscribe {}", "ws subscribe {}" }, late.Log);
         }
         finally
         {

@@ -21,6 +21,7 @@ public class StartupTests : SceneTest
         var portfolioButton = Player.Find("Apps/Portfolio").GetComponent<ButtonAppsEntity>();
         Assert.Equal((PortfolioId, "Portfolio", "http://localhost:4004"), (portfolioButton.appId, portfolioButton.appName, portfolioButton.url));
         Assert.Equal(PortalId, gameManager.homebarController.buttonPortalEntity.portalId);
+        Assert.Equal(PortfolioId, gameManager.initHttp.portfolioId);
     }
 
     [Fact]

@@ -44,6 +44,9 @@ public class WindowTests : SceneTest
     public void MouseSelectsDragsAndResetsWithEscapeSavingThePlace()
     {
         var window = OpenPortfolio();
+        // The camera and the window below the floor: dragging keeps the window's height
+        gameManager.cameraController.transform.position = gameManager.cameraController.targetPosition = new Vector3(0f, -8f, 0f);
+        window.transform.position = window.targetPosition = new Vector3(0f, -8f, 10f);
 
         Input(OnHeader, "press", "release");
         Assert.Same(window, gameManager.activeWindow);
@@ -57,7 +60,7 @@ public class WindowTests : SceneTest
         Input("release");
         Assert.True(gameManager.cursorController.isDefaultCursor);
         var moved = window.transform.position;
-        Assert.True(moved.x > 1.5f && moved.z == 10f, $"the window did not follow the pointer: {moved}");
+        Assert.True(moved.x > 1.5f && moved.y < -7f && moved.z == 10f, $"the window did not follow the pointer: {moved}");
 
         Input("key escape");
         PlayUntil(() => SavedPosition(window) == moved, "the new place was not saved");
@@ -128,6 +131,13 @@ public class WindowTests : SceneTest
         Assert.False(gameManager.controlHeaderState.isFullScreen);
         Assert.Equal((new Vector3(0f, 0f, 10f), Vector3.one * 3f), (window.transform.position, window.transform.localScale));
         Assert.Equal(new Vector3(0f, 0f, 10f), SavedPosition(window));
+
+        // A window closed in full screen leaves full screen to the next one
+        Input($"click {Window}ControlWindow/FullScreen", $"click {Window}ControlWindow/Close", "click Apps/Portfolio");
+        var next = gameManager.workspaceController.currentWorkspace.windowEntities.Last();
+        PlayUntil(() => next.isWebviewInitialized, "the web view was not initialized");
+        Input($"click {Window}ControlWindow/FullScreen");
+        Assert.Equal((true, Vector3.one), (gameManager.controlHeaderState.isFullScreen, next.transform.localScale));
     }
 
     [Fact]

@@ -131,7 +131,7 @@ public class MouseWindowRules : MonoBehaviour
                     }
 
                     activeWindow.rb.transform.position = cameraController.GetFloorClamp(activeWindow.rb.position, activeWindow.targetPosition);
-                    activeWindow.transform.position = cameraController.GetFloorClamp(transform.position, activeWindow.targetPosition);
+                    activeWindow.transform.position = cameraController.GetFloorClamp(activeWindow.transform.position, activeWindow.targetPosition);
                 }
             }
         }
@@ -140,7 +140,7 @@ public class MouseWindowRules : MonoBehaviour
         {
             Vector3 newPosition = Vector3.Lerp(activeWindow.rb.position, activeWindow.targetPosition, 1 - Mathf.Exp(-cameraController.scrollDecay * Time.fixedDeltaTime));
             activeWindow.rb.MovePosition(cameraController.GetFloorClamp(activeWindow.rb.position, newPosition));
-            activeWindow.transform.position = cameraController.GetFloorClamp(transform.position, newPosition);
+            activeWindow.transform.position = cameraController.GetFloorClamp(activeWindow.transform.position, newPosition);
         }
 
         if (Mouse.current.leftButton.wasReleasedThisFrame)
@@ -168,7 +168,8 @@ public class MouseWindowRules : MonoBehaviour
             if (hit != null) {
                 targetWindow = hit?.collider.transform.parent.gameObject.GetComponent<WindowEntity>();
                 if (targetWindow == null) {
-                    targetWindow = hit?.collider.transform.parent.parent.GetComponent<WebviewController>().windowEntity;
+                    WebviewController webviewController = hit?.collider.transform.parent.parent.GetComponent<WebviewController>();
+                    targetWindow = webviewController != null ? webviewController.windowEntity : null;
                 }
                 if (targetWindow == null) {
                     targetWindow = hit?.collider.transform.GetComponent<WindowEntity>();

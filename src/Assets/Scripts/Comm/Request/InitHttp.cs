@@ -212,7 +212,7 @@ public class InitHttp : MonoBehaviour
                             {
                                 currentApp = appName;
 
-                                if (app.GetProperty("identifier").GetString() != "portfolio")
+                                if (app.GetProperty("identifier").GetString() == "portfolio")
                                 {
                                     portfolioId = appId;
                                 }
@@ -338,7 +338,7 @@ public class InitHttp : MonoBehaviour
                             string appId = app.GetProperty("id").GetString();
                             string appName = app.GetProperty("name").GetString();
 
-                            if (app.GetProperty("identifier").GetString() != "portfolio")
+                            if (app.GetProperty("identifier").GetString() == "portfolio")
                             {
                                 portfolioId = appId;
                             }
@@ -349,6 +349,7 @@ public class InitHttp : MonoBehaviour
                                 continue;
                             }
                             
+                            containerApps++;
                             currentApp = appName;
                             var payload = new UpdateAppPayload
                             {

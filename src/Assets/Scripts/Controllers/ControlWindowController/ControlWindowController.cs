@@ -67,12 +67,14 @@ public class ControlWindow : MonoBehaviour
             windowEntity.webviewController.SetWebviewActive(false);
             StartCoroutine(gameManager.trackpadUtilities.SetTrackpadPluginRunningState(true, 0.5f));            
             windowEntity.controlWindow.controlWindowUi.SetDefaultButtons();         
+            controlHeaderState.isFullScreen = false;
         }
         SetUiScale();
     }
 
     public void CloseWindow()
     {
+        if (gameManager.activeWindow == windowEntity) controlHeaderState.isFullScreen = false;
         if (windowEntity.windowType == WindowType.Portal)
         {
             CloseNestedPortal();

@@ -86,6 +86,7 @@ public class WebSocketClient : MonoBehaviour
             }
             catch (Exception ex)
             {
+                if (!_autoReconnect || _cts.IsCancellationRequested) break;
                 delay = Math.Min(_maxDelay, delay * 2);
                 Debug.Log($"WebSocket connection failed: {ex.Message}");
                 Debug.Log($"Retrying in {delay / 1000} seconds...");
@@ -165,11 +166,17 @@ public class WebSocketClient : MonoBehaviour
         {
             try
             {
-                var result = await _client.ReceiveAsync(buffer, _cts.Token);
+                var received = new System.IO.MemoryStream();
+                WebSocketReceiveResult result;
+                do
+                {
+                    result = await _client.ReceiveAsync(buffer, _cts.Token);
+                    received.Write(buffer.Array, 0, result.Count);
+                } while (!result.EndOfMessage);
 
                 if (result.MessageType == WebSocketMessageType.Text)
                 {
-                    string message = Encoding.UTF8.GetString(buffer.Array, 0, result.Count);
+                    string message = Encoding.UTF8.GetString(received.ToArray());
                     try
                     {
                         Debug.Log("Received message: " + message);
@@ -201,7 +208,7 @@ public class WebSocketClient : MonoBehaviour
             catch (WebSocketException webEx)
             {
                 Debug.LogError($"WebSocket error: {webEx.Message}");
-                if (_autoReconnect && _serverUri != null)
+                if (_autoReconnect && _serverUri != null && !_cts.IsCancellationRequested)
                 {
                     await ConnectAsync(_serverUri.ToString());
                 }
@@ -210,7 +217,7 @@ public class WebSocketClient : MonoBehaviour
             catch (Exception ex)
             {
                 Debug.LogError($"Unexpected error in WebSocket receive loop: {ex.Message}");
-                if (_autoReconnect && _serverUri != null)
+                if (_autoReconnect && _serverUri != null && !_cts.IsCancellationRequested)
                 {
                     await ConnectAsync(_serverUri.ToString());
                 }
@@ -249,7 +256,7 @@ public class WebSocketClient : MonoBehaviour
         {
             AppInstallationStates appInstallationStates = gameManager.splashScreenController.appInstallationStates;
             gameManager.splashScreenController.UpdateLoadingText(appInstallationStates + " " + response.Params.Result.AppName.UppercaseFirst());
-            gameManager.splashScreenController.UpdateVersionText(response.Params.Result.ContainerVersion.Replace("v.", "Version ") ?? "");
+            gameManager.splashScreenController.UpdateVersionText(response.Params.Result.ContainerVersion?.Replace("v.", "Version ") ?? "");
             gameManager.splashScreenController.UpdateProgress(response.Params.Result.Percentage);
 
             if (response.Params.Result.Status == "InProgress")

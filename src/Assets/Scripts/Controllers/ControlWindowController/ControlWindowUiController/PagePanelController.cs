@@ -28,9 +28,11 @@ public class PagePanelController : MonoBehaviour
     TutorialPanelController tutorialPanelController;
 
     public VideoEntry[] videos;
+    RenderTexture trackpadTexture;
 
     void Awake()
     {
+        trackpadTexture = trackpadVideoPlayer.targetTexture;
         tutorialPanelController = transform.parent.GetComponent<TutorialPanelController>();
         SetButtonStatus(0);
     }
@@ -64,6 +66,7 @@ public class PagePanelController : MonoBehaviour
             trackpadRawImage?.gameObject.SetActive(true);
 
             SetupPlayer(trackpadVideoPlayer, trackpadVideo);
+            trackpadVideoPlayer.targetTexture = trackpadTexture;
             StartCoroutine(PlayPrepared(trackpadVideoPlayer));
         }
         else
