@@ -73,13 +73,15 @@ public class WindowTests : SceneTest
     public void DoubleClickOnTheHeaderLetsTheWheelMoveTheWindowUntilAClickOnEmptySpace()
     {
         var window = OpenPortfolio();
+        gameManager.cameraController.transform.position = gameManager.cameraController.targetPosition = new Vector3(0f, -8f, 0f);
+        window.transform.position = window.targetPosition = new Vector3(0f, -8f, 10f);
 
         Input(OnHeader, "press", "release", "press", "release");
         Assert.True(gameManager.mouseWindowRules.isDoubleClick);
         var camera = gameManager.cameraController.transform.position;
         Input("scroll 1");
         Player.Play(1f);
-        Assert.True(window.transform.position.z > 10.5f, $"the window did not move along its forward: {window.transform.position}");
+        Assert.True(window.transform.position.z > 10.5f && window.transform.position.y == -8f, $"the window did not move along its forward: {window.transform.position}");
         Assert.Equal(camera, gameManager.cameraController.transform.position);
 
         Input("mouse 100 100", "press", "release");
