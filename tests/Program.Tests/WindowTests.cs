@@ -27,6 +27,13 @@ public class WindowTests : SceneTest
         return entry.ValueKind == System.Text.Json.JsonValueKind.Undefined ? null : new JsonProps(entry.GetProperty("props"));
     }
 
+    // The camera and the window below the floor, where moving the window keeps its height
+    private void BelowTheFloor(WindowEntity window)
+    {
+        gameManager.cameraController.transform.position = gameManager.cameraController.targetPosition = new Vector3(0f, -8f, 0f);
+        window.transform.position = window.targetPosition = new Vector3(0f, -8f, 10f);
+    }
+
     private Vector3? SavedPosition(WindowEntity window) => SavedWindow(window)?.Vector("position");
 
     [Fact]
@@ -44,9 +51,7 @@ public class WindowTests : SceneTest
     public void MouseSelectsDragsAndResetsWithEscapeSavingThePlace()
     {
         var window = OpenPortfolio();
-        // The camera and the window below the floor: dragging keeps the window's height
-        gameManager.cameraController.transform.position = gameManager.cameraController.targetPosition = new Vector3(0f, -8f, 0f);
-        window.transform.position = window.targetPosition = new Vector3(0f, -8f, 10f);
+        BelowTheFloor(window);
 
         Input(OnHeader, "press", "release");
         Assert.Same(window, gameManager.activeWindow);
@@ -73,8 +78,7 @@ public class WindowTests : SceneTest
     public void DoubleClickOnTheHeaderLetsTheWheelMoveTheWindowUntilAClickOnEmptySpace()
     {
         var window = OpenPortfolio();
-        gameManager.cameraController.transform.position = gameManager.cameraController.targetPosition = new Vector3(0f, -8f, 0f);
-        window.transform.position = window.targetPosition = new Vector3(0f, -8f, 10f);
+        BelowTheFloor(window);
 
         Input(OnHeader, "press", "release", "press", "release");
         Assert.True(gameManager.mouseWindowRules.isDoubleClick);
