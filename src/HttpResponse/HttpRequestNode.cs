@@ -48,9 +48,7 @@ public class HttpRequestNode : MonoBehaviour
             { "service.name", "appstore-api" }
         };
 
-        var result = await TracingUtility.TraceOperationAsync<JsonRpcResponse>(operationName, operation, attributes);
-
-        return result;
+        return await TracingUtility.TraceOperationAsync<JsonRpcResponse>(operationName, operation, attributes);
     }
     private async Task<JsonRpcResponse> ExecuteJsonRpcRequestAsync(
         string method,
@@ -309,16 +307,15 @@ public class HttpRequestNode : MonoBehaviour
                     {
                         try
                         {
-                            var responseBodyValue = responseBody as string;
-                            if (responseBodyValue.Length <= 1000)
+                            if (responseBody.Length <= 1000)
                             {
-                                additionalData["response_body"] = responseBodyValue;
-                                activity?.SetTag("http.response.error_body", responseBodyValue.Substring(0, Math.Min(500, responseBodyValue.Length)));
+                                additionalData["response_body"] = responseBody;
+                                activity?.SetTag("http.response.error_body", responseBody.Substring(0, Math.Min(500, responseBody.Length)));
                             }
                             else
                             {
-                                additionalData["response_body"] = responseBodyValue.Substring(0, 1000) + "... (truncated)";
-                                activity?.SetTag("http.response.error_body", responseBodyValue.Substring(0, 500) + "... (truncated)");
+                                additionalData["response_body"] = responseBody.Substring(0, 1000) + "... (truncated)";
+                                activity?.SetTag("http.response.error_body", responseBody.Substring(0, 500) + "... (truncated)");
                             }
                         }
                         catch

@@ -26,7 +26,7 @@ public class PortalCamera : MonoBehaviour
       return;
     }
 
-    Vector3 positionOffset = playerCamera.position - otherPortal.position - portalEntity.workspaceEntity.GetComponent<WorkspaceEntity>().lastCameraPosition;
+    Vector3 positionOffset = playerCamera.position - otherPortal.position - portalEntity.workspaceEntity.lastCameraPosition;
 
     transform.position = portal.position + positionOffset;
   }

@@ -88,7 +88,7 @@ public class PortalTeleporter : MonoBehaviour
 
   void HandleZoomIn(Vector3 portalToPlayer, float lastZoom)
   {
-    WorkspaceEntity workspace = portalEntity.workspaceEntity.GetComponent<WorkspaceEntity>();
+    WorkspaceEntity workspace = portalEntity.workspaceEntity;
     Vector3 lastPlayerPos = workspace.lastCameraPosition;
 
     if (float.IsNaN(lastPlayerPos.x) || float.IsNaN(lastPlayerPos.y))

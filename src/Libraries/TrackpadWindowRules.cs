@@ -373,7 +373,7 @@ public class TrackpadWindowRules : MonoBehaviour
       if (activeWindow.transform.parent.CompareTag("Player"))
       {
         // Cast a ray in the direction of the active window
-        Vector3 rayOrigin = new Vector3(activeWindow.transform.position.x, activeWindow.transform.position.y, activeWindow.transform.position.z);
+        Vector3 rayOrigin = activeWindow.transform.position;
 
         UnityEngine.Debug.DrawRay(rayOrigin, -activeWindow.transform.forward * 100, Color.red);
         // Perform the raycast

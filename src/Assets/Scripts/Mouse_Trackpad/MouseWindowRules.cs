@@ -30,7 +30,6 @@ public class MouseWindowRules : MonoBehaviour
     private void Awake() {
         gameManager = GetComponent<GameManager>();
         cameraController = GameObject.FindWithTag("Player").GetComponent<CameraController>();
-        gameManager = GetComponent<GameManager>();
 
         borderMask = LayerMask.GetMask("Header");
         webviewBorderMask = LayerMask.GetMask("Webview");
@@ -72,7 +71,6 @@ public class MouseWindowRules : MonoBehaviour
             // Double click
             if (isDoubleClick && cameraController.inputState == InputState.Mouse)
             {
-                Vector2 scrollInput = cameraController.inputActions.Player.MouseWheel.ReadValue<Vector2>();
                 Vector2 scroll = -cameraController.inputActions.Player.MouseWheel.ReadValue<Vector2>() * 25;
 
                 // Stop moving if scrolling with input

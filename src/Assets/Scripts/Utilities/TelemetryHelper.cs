@@ -57,7 +57,7 @@ public class TelemetryHelper
             }
         }
 
-        TracingUtility.AddEvent($"{title ?? ""}", dictionary);
+        TracingUtility.AddEvent(title ?? "", dictionary);
     }
 
     public static void SetAppsStatusSummary(Activity activity, string status, int totalApps, int containerApps, int installedApps, int skippedApps)
@@ -71,7 +71,7 @@ public class TelemetryHelper
 
         string spanName = $"app.{appStatus}.summary";
 
-        TracingUtility.AddEvent($"{spanName}", new Dictionary<string, object>
+        TracingUtility.AddEvent(spanName, new Dictionary<string, object>
         {
             { "apps.total", totalApps },
             { "apps.container", containerApps },
@@ -86,9 +86,9 @@ public class TelemetryHelper
         activity?.SetTag("apps.container_count", containerAppCount);
         activity?.SetTag("apps.visible_count", visibleAppCount);
 
-        string spanName = $"app.start.summary";
+        string spanName = "app.start.summary";
 
-        TracingUtility.AddEvent($"{spanName}", new Dictionary<string, object>
+        TracingUtility.AddEvent(spanName, new Dictionary<string, object>
         {
             { "apps.total", appCount },
             { "apps.container", containerAppCount },
@@ -97,11 +97,11 @@ public class TelemetryHelper
         });
     }
 
-    public static void SetStartAppEvent(string appId, string appName, string title, String type, bool isContainer, bool isVisible)
+    public static void SetStartAppEvent(string appId, string appName, string title, string type, bool isContainer, bool isVisible)
     {
         string spanName = $"app.start.{appName.ToLower()}";
 
-        TracingUtility.AddEvent($"{spanName}", new Dictionary<string, object>
+        TracingUtility.AddEvent(spanName, new Dictionary<string, object>
         {
             { "app.id", appId },
             { "app.name", appName },

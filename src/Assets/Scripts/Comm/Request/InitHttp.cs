@@ -462,8 +462,7 @@ public class InitHttp : MonoBehaviour
             try
             {
                 workspaces = Workspace.GetWorkspaces(jsonRpcResponse.Result.Data);
-                var sortedWorkspaces = workspaces.OrderBy(w => Guid.Parse(w.Id)).ToList();
-                workspaces = sortedWorkspaces;
+                workspaces = workspaces.OrderBy(w => Guid.Parse(w.Id)).ToList();
             }
             catch (Exception ex)
             {

@@ -37,8 +37,7 @@ public class FrustumResolutionScaling : MonoBehaviour
                 }
                 else
                 {
-                    var enableRendering = instantiatedWindow.isWebviewRendering;
-                    if (enableRendering)
+                    if (instantiatedWindow.isWebviewRendering)
                     {
                     }
                 }
@@ -51,10 +50,10 @@ public class FrustumResolutionScaling : MonoBehaviour
     {
         if(isEnabled)
         {
-            var isPortfolio = instantiatedWindow.isPortfolio ? 3 : 1;
+            var portfolioScale = instantiatedWindow.isPortfolio ? 3 : 1;
 
-            var contentX = (int)(instantiatedWindow.windowSettings.contentResolution[0] * ((instantiatedWindow.windowSettings.scale[0]) / isPortfolio));
-            var contentY = (int)(instantiatedWindow.windowSettings.contentResolution[1] * ((instantiatedWindow.windowSettings.scale[1]) / isPortfolio));
+            var contentX = (int)(instantiatedWindow.windowSettings.contentResolution[0] * ((instantiatedWindow.windowSettings.scale[0]) / portfolioScale));
+            var contentY = (int)(instantiatedWindow.windowSettings.contentResolution[1] * ((instantiatedWindow.windowSettings.scale[1]) / portfolioScale));
 
             instantiatedWindow.webviewController.webViewPrefab.WebView.Resize(contentX, contentY);
         }
