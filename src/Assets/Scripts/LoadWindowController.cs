@@ -24,7 +24,7 @@ public class LoadWindowController : MonoBehaviour
     }
 
     private static int avgInitializationTime = 60;
-    private static int spf = 17; // miliseconds;
+    private static int msPerFrame = 17; // miliseconds;
 
     public async void LoadWorkspacesWithApps()
     {
@@ -77,7 +77,7 @@ public class LoadWindowController : MonoBehaviour
                                         var portalWorkspaceId = windowProps.TryGetProperty("portal_workspace_id", out var portalWorkspaceIdProp) ? portalWorkspaceIdProp.GetString() : "";
                                         listOfWindowTitles.Add(windowTitle);
 
-                                        var postitionVec = new Vector3(position[0].GetSingle(), position[1].GetSingle(),
+                                        var positionVec = new Vector3(position[0].GetSingle(), position[1].GetSingle(),
                                             position[2].GetSingle());
                                         var portalWorkspacePositionVec = new Vector3(portalWorkspacePosition[0].GetSingle(), portalWorkspacePosition[1].GetSingle(),
                                             portalWorkspacePosition[2].GetSingle());
@@ -88,7 +88,7 @@ public class LoadWindowController : MonoBehaviour
                                         {
                                             await persistencyManager.gameManager.instantiateWindowController
                                                 .InstantiatePortalWindow(windowId, appId, windowTitle, portalWorkspaceId, windowWorkspaceId,
-                                                    postitionVec, portalWorkspacePositionVec, sizeVec);
+                                                    positionVec, portalWorkspacePositionVec, sizeVec);
                                         }
                                         else
                                         {
@@ -96,7 +96,7 @@ public class LoadWindowController : MonoBehaviour
 
                                             persistencyManager.gameManager.instantiateWindowController.InstantiateApp(
                                                 windowWorkspaceId, windowId,
-                                                appId, propertyId, name: windowTitle, url: url, position: postitionVec,
+                                                appId, propertyId, name: windowTitle, url: url, position: positionVec,
                                                 size: sizeVec,
                                                 instantiatedAtRuntime: true,
                                                 isWindowlet: false,
@@ -108,8 +108,8 @@ public class LoadWindowController : MonoBehaviour
                                                 {
                                                     var windowletProps = windowlet.GetProperty("props");
                                                     var name = windowletProps.GetProperty("name").GetString();
-                                                    var windLetPropertyId = windowletProps.GetProperty("propertyid").GetString();
-                                                    var windLetAppId = windowletProps.GetProperty("appid").GetString();
+                                                    var windowletPropertyId = windowletProps.GetProperty("propertyid").GetString();
+                                                    var windowletAppId = windowletProps.GetProperty("appid").GetString();
                                                     var wPosition = windowletProps.GetProperty("position");
                                                     var wSize = windowletProps.GetProperty("size");
                                                     var wUrl = windowletProps.GetProperty("url").GetString();
@@ -124,8 +124,8 @@ public class LoadWindowController : MonoBehaviour
                                                     offsetTimer += 2.5f;
 
                                                     persistencyManager.gameManager.instantiateWindowController
-                                                        .InstantiateApp(windowWorkspaceId, windowId: "", appId: windLetAppId,
-                                                            propertyId: windLetPropertyId, name: name,
+                                                        .InstantiateApp(windowWorkspaceId, windowId: "", appId: windowletAppId,
+                                                            propertyId: windowletPropertyId, name: name,
                                                             url: wUrl,
                                                             position: wPos,
                                                             size: wSizev, instantiatedAtRuntime: true, isWindowlet: true, isPortal:false);
@@ -133,9 +133,9 @@ public class LoadWindowController : MonoBehaviour
                                             }
                                         }
                                         
-                                        if (postitionVec.z > largestZ)
+                                        if (positionVec.z > largestZ)
                                         {
-                                            largestZ = postitionVec.z;
+                                            largestZ = positionVec.z;
                                             Debug.Log($"largestZ: {largestZ}");
                                         }
                                         
@@ -218,7 +218,7 @@ public class LoadWindowController : MonoBehaviour
             persistencyManager.gameManager.splashScreenController.UpdateProgress(Mathf.Clamp(_progress, 0, 100));
 
             // Delay to ensure the loading bar updates smoothly
-            await Task.Delay(spf);
+            await Task.Delay(msPerFrame);
         }
 
         // Ensure the loading bar is at 100% at the end of the awaited task

@@ -56,7 +56,7 @@ public class LoadWorkspaceController : MonoBehaviour
                 .loadedTutorialWindow != null
                 ? persistencyManager.gameManager.instantiateWindowController.loadedTutorialWindow
                 : persistencyManager.gameManager.instantiateWindowController.tutorialWindow;
-            var updatedWinVar = persistencyManager.saveWindowController.UpdateProps(windowEntity,
+            var windows = persistencyManager.saveWindowController.UpdateProps(windowEntity,
                 workspace, initHttp.workspaces[0].Id,
                 isInstantiated: false, isDeleted: false,
                 0);
@@ -68,7 +68,7 @@ public class LoadWorkspaceController : MonoBehaviour
                     Id = workspace.Id,
                     Name = workspace.Name,
                     Settings = settings,
-                    Windows = updatedWinVar,
+                    Windows = windows,
                 }
             };
             
@@ -118,14 +118,14 @@ public class LoadWorkspaceController : MonoBehaviour
                             defaultSky = skyColor;
                         }
 
-                        var sett = new Tuple<bool, bool, bool>(invertXYZ[0].GetBoolean(), invertXYZ[1].GetBoolean(),
+                        var invertValues = new Tuple<bool, bool, bool>(invertXYZ[0].GetBoolean(), invertXYZ[1].GetBoolean(),
                             invertXYZ[2].GetBoolean());
-                        var conf = new Tuple<float, float, float>(sensitivity[0].GetSingle(),
+                        var sensitivityValues = new Tuple<float, float, float>(sensitivity[0].GetSingle(),
                             sensitivity[1].GetSingle(),
                             sensitivity[2].GetSingle());
 
-                        sController.sensitivity = conf;
-                        sController.invertXYZ = sett;
+                        sController.sensitivity = sensitivityValues;
+                        sController.invertXYZ = invertValues;
                         sController.SetUiLoadedValues();
                     }
 

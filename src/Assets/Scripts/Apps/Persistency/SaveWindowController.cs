@@ -127,20 +127,20 @@ public class SaveWindowController : MonoBehaviour
                         {
                             if (setting.GetProperty("id").GetString() == windowSettings.guid)
                             {
-                                List<string> portalPosition = new List<string>();
-                                JsonElement jsonid;
-                                JsonElement path;
-                                if (setting.TryGetProperty("props", out jsonid))
+                                List<string> workspaceIds = new List<string>();
+                                JsonElement windowProps;
+                                JsonElement workspaceIdElement;
+                                if (setting.TryGetProperty("props", out windowProps))
                                 {
-                                    if (jsonid.TryGetProperty("workspaceid", out path))
+                                    if (windowProps.TryGetProperty("workspaceid", out workspaceIdElement))
                                     {
                                         try
                                         {
-                                            portalPosition = JsonSerializer.Deserialize<List<string>>(path.GetRawText()) ?? new List<string>();
+                                            workspaceIds = JsonSerializer.Deserialize<List<string>>(workspaceIdElement.GetRawText()) ?? new List<string>();
                                         }
                                         catch (Exception)
                                         {
-                                            portalPosition = new List<string>();
+                                            workspaceIds = new List<string>();
                                         }
                                     }
                                 }
