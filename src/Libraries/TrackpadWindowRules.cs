@@ -58,7 +58,7 @@ public class TrackpadWindowRules : MonoBehaviour
       {
         ["component"] = nameof(TrackpadWindowRules),
         ["operation.type"] = "set_active_window",
-        ["service.name"] = "calneria"
+        ["service.name"] = "oa-app"
       });
     }
 
@@ -81,9 +81,9 @@ public class TrackpadWindowRules : MonoBehaviour
           activeWindow.targetPosition = cameraController.GetFloorClamp(activeWindow.rb.position, newTargetPos);
 
 
-          Vector3 newCameraPost = gameManager.trackpadUtilities.GetTargetPosition(true, cameraController.lastZoom, cameraController.gameObject);
+          Vector3 newCameraPos = gameManager.trackpadUtilities.GetTargetPosition(true, cameraController.lastZoom, cameraController.gameObject);
 
-          Vector3 proposedCameraTarget = new Vector3(newCameraPost.x, newCameraPost.y, cameraController.targetPosition.z);
+          Vector3 proposedCameraTarget = new Vector3(newCameraPos.x, newCameraPos.y, cameraController.targetPosition.z);
 
           if (IsWindowAtBorder(proposedCameraTarget))
           {
@@ -252,7 +252,7 @@ public class TrackpadWindowRules : MonoBehaviour
     {
       ["component"] = nameof(TrackpadWindowRules),
       ["operation.type"] = "reset_trackpad_window",
-      ["service.name"] = "calneria"
+      ["service.name"] = "oa-app"
     });
   }
 

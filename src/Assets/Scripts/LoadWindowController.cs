@@ -107,28 +107,28 @@ public class LoadWindowController : MonoBehaviour
                                                 foreach (var windowlet in windowlets.EnumerateArray())
                                                 {
                                                     var windowletProps = windowlet.GetProperty("props");
-                                                    var name = windowletProps.GetProperty("name").GetString();
+                                                    var windowletName = windowletProps.GetProperty("name").GetString();
                                                     var windowletPropertyId = windowletProps.GetProperty("propertyid").GetString();
                                                     var windowletAppId = windowletProps.GetProperty("appid").GetString();
-                                                    var wPosition = windowletProps.GetProperty("position");
-                                                    var wSize = windowletProps.GetProperty("size");
-                                                    var wUrl = windowletProps.GetProperty("url").GetString();
+                                                    var windowletPosition = windowletProps.GetProperty("position");
+                                                    var windowletSize = windowletProps.GetProperty("size");
+                                                    var windowletUrl = windowletProps.GetProperty("url").GetString();
 
-                                                    var wPos = new Vector3(wPosition[0].GetSingle(), wPosition[1].GetSingle(),
-                                                        wPosition[2].GetSingle());
-                                                    var wSizev = new Vector3(wSize[0].GetSingle(), wSize[1].GetSingle(),
-                                                        wSize[2].GetSingle());
+                                                    var windowletPositionVec = new Vector3(windowletPosition[0].GetSingle(), windowletPosition[1].GetSingle(),
+                                                        windowletPosition[2].GetSingle());
+                                                    var windowletSizeVec = new Vector3(windowletSize[0].GetSingle(), windowletSize[1].GetSingle(),
+                                                        windowletSize[2].GetSingle());
 
-                                                    listOfWindowTitles.Add(name);
+                                                    listOfWindowTitles.Add(windowletName);
 
                                                     offsetTimer += 2.5f;
 
                                                     persistencyManager.gameManager.instantiateWindowController
                                                         .InstantiateApp(windowWorkspaceId, windowId: "", appId: windowletAppId,
-                                                            propertyId: windowletPropertyId, name: name,
-                                                            url: wUrl,
-                                                            position: wPos,
-                                                            size: wSizev, instantiatedAtRuntime: true, isWindowlet: true, isPortal:false);
+                                                            propertyId: windowletPropertyId, name: windowletName,
+                                                            url: windowletUrl,
+                                                            position: windowletPositionVec,
+                                                            size: windowletSizeVec, instantiatedAtRuntime: true, isWindowlet: true, isPortal:false);
                                                 }
                                             }
                                         }

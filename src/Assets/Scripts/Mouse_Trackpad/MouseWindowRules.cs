@@ -10,7 +10,7 @@ public class MouseWindowRules : MonoBehaviour
     private CameraController cameraController;
     private GameManager gameManager;
     private Ray ray;
-    private int borderMask;
+    private int headerBorderMask;
     private int webviewBorderMask;
 
     private float lastTapTime;
@@ -31,7 +31,7 @@ public class MouseWindowRules : MonoBehaviour
         gameManager = GetComponent<GameManager>();
         cameraController = GameObject.FindWithTag("Player").GetComponent<CameraController>();
 
-        borderMask = LayerMask.GetMask("Header");
+        headerBorderMask = LayerMask.GetMask("Header");
         webviewBorderMask = LayerMask.GetMask("Webview");
     }
 
@@ -44,7 +44,7 @@ public class MouseWindowRules : MonoBehaviour
             {
                 if (gameManager.cursorController.isDefaultCursor)
                 {
-                    if (Physics.Raycast(ray, out RaycastHit hit, Mathf.Infinity, borderMask | webviewBorderMask))
+                    if (Physics.Raycast(ray, out RaycastHit hit, Mathf.Infinity, headerBorderMask | webviewBorderMask))
                     {
                         isHeaderHit = hit.collider.tag == "Header";
                         // LOGS
@@ -108,7 +108,7 @@ public class MouseWindowRules : MonoBehaviour
             if (!isDoubleClick)
             {
                 // Make sure hit collider is same window as activeWindow or no frontend window hit
-                if (Physics.Raycast(ray, out RaycastHit hit, Mathf.Infinity, borderMask) && (hit.collider.transform.parent.gameObject.GetComponent<WindowEntity>() == activeWindow) || hit.collider == null)
+                if (Physics.Raycast(ray, out RaycastHit hit, Mathf.Infinity, headerBorderMask) && (hit.collider.transform.parent.gameObject.GetComponent<WindowEntity>() == activeWindow) || hit.collider == null)
                 {
                     isDragging = true;
                     gameManager.cursorController.SetCursorImage(9);
