@@ -294,28 +294,27 @@ public class HttpRequestNode : MonoBehaviour
                     };
 
                     // Add response body if available
-                    var responseBody = responseText;
-                    if (!string.IsNullOrEmpty(responseBody))
+                    if (!string.IsNullOrEmpty(responseText))
                     {
-                        additionalData["response_body"] = responseBody.Length <= 1000 
-                            ? responseBody 
-                            : responseBody.Substring(0, 1000) + "... (truncated)";
+                        additionalData["response_body"] = responseText.Length <= 1000 
+                            ? responseText 
+                            : responseText.Substring(0, 1000) + "... (truncated)";
                     }
 
                     // Capture the response body, truncated
-                    if (!string.IsNullOrEmpty(responseBody))
+                    if (!string.IsNullOrEmpty(responseText))
                     {
                         try
                         {
-                            if (responseBody.Length <= 1000)
+                            if (responseText.Length <= 1000)
                             {
-                                additionalData["response_body"] = responseBody;
-                                activity?.SetTag("http.response.error_body", responseBody.Substring(0, Math.Min(500, responseBody.Length)));
+                                additionalData["response_body"] = responseText;
+                                activity?.SetTag("http.response.error_body", responseText.Substring(0, Math.Min(500, responseText.Length)));
                             }
                             else
                             {
-                                additionalData["response_body"] = responseBody.Substring(0, 1000) + "... (truncated)";
-                                activity?.SetTag("http.response.error_body", responseBody.Substring(0, 500) + "... (truncated)");
+                                additionalData["response_body"] = responseText.Substring(0, 1000) + "... (truncated)";
+                                activity?.SetTag("http.response.error_body", responseText.Substring(0, 500) + "... (truncated)");
                             }
                         }
                         catch

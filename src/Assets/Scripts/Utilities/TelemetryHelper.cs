@@ -69,9 +69,7 @@ public class TelemetryHelper
 
         string appStatus = status == "installed" ? "installation" : "update";
 
-        string spanName = $"app.{appStatus}.summary";
-
-        TracingUtility.AddEvent(spanName, new Dictionary<string, object>
+        TracingUtility.AddEvent($"app.{appStatus}.summary", new Dictionary<string, object>
         {
             { "apps.total", totalApps },
             { "apps.container", containerApps },
@@ -86,9 +84,7 @@ public class TelemetryHelper
         activity?.SetTag("apps.container_count", containerAppCount);
         activity?.SetTag("apps.visible_count", visibleAppCount);
 
-        string spanName = "app.start.summary";
-
-        TracingUtility.AddEvent(spanName, new Dictionary<string, object>
+        TracingUtility.AddEvent("app.start.summary", new Dictionary<string, object>
         {
             { "apps.total", appCount },
             { "apps.container", containerAppCount },
@@ -99,9 +95,7 @@ public class TelemetryHelper
 
     public static void SetStartAppEvent(string appId, string appName, string title, string type, bool isContainer, bool isVisible)
     {
-        string spanName = $"app.start.{appName.ToLower()}";
-
-        TracingUtility.AddEvent(spanName, new Dictionary<string, object>
+        TracingUtility.AddEvent($"app.start.{appName.ToLower()}", new Dictionary<string, object>
         {
             { "app.id", appId },
             { "app.name", appName },

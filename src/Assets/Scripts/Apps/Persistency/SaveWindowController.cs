@@ -227,7 +227,7 @@ public class SaveWindowController : MonoBehaviour
 
         if (isPortfolio)
         {
-            var updatePortfolio = new
+            return new
             {
                 portalWorkspaceId = settings.portalWorkspaceId,
                 workspaceid = workspaceId,
@@ -243,10 +243,9 @@ public class SaveWindowController : MonoBehaviour
                 windows = windows,
                 index = 0,
             };
-            return updatePortfolio;
         }
 
-        var updateWindow = new
+        return new
         {
             portalWorkspaceId = settings.portalWorkspaceId,
             workspaceid = workspaceId,
@@ -261,7 +260,6 @@ public class SaveWindowController : MonoBehaviour
             url = settings.url,
             index = 0,
         };
-        return updateWindow;
     }
 
 }

@@ -308,7 +308,7 @@ public class InitHttp : MonoBehaviour
             TelemetryHelper.SetCatchExceptionTag(activity, ex, "app.installation");
             appInstallationStates = AppInstallationStates.Failed;
             gameManager.splashScreenController.HandleOnAppInstallationStatesChanged(appInstallationStates);
-            Debug.LogError($"Error app_install: Maximum retries reached and unable to connect to the server. Click Restart to try again. \n {ex.Message} \n");
+            Debug.LogError($"Error app_install: {NotificationDescription.FAILED_TO_DOWNLOAD_APPS} \n {ex.Message} \n");
             throw;
         }
     }
@@ -427,7 +427,7 @@ public class InitHttp : MonoBehaviour
             TelemetryHelper.SetCatchExceptionTag(activity, ex, "app.update");
             appInstallationStates = AppInstallationStates.Failed;
             gameManager.splashScreenController.HandleOnAppInstallationStatesChanged(appInstallationStates);
-            Debug.LogWarning($"Error app_update: Maximum retries reached and unable to connect to the server. Click Restart to try again. \n {ex.Message} \n");
+            Debug.LogWarning($"Error app_update: {NotificationDescription.FAILED_TO_DOWNLOAD_APPS} \n {ex.Message} \n");
             throw;
         }
     }

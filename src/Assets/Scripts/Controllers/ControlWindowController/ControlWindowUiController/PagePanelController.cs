@@ -55,8 +55,7 @@ public class PagePanelController : MonoBehaviour
     {
         var entry = videos[buttonIndex];
 
-        string windowVideo = entry.windowVideoFile;
-        SetupPlayer(windowVideoPlayer, windowVideo);
+        SetupPlayer(windowVideoPlayer, entry.windowVideoFile);
         StartCoroutine(PlayPrepared(windowVideoPlayer));
 
         string trackpadVideo = entry.trackpadVideoFile;
