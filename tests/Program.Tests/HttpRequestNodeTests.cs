@@ -11,7 +11,6 @@ using Xunit;
 
 public class HttpRequestNodeTests : SceneTest
 {
-    private const string PortfolioId = "5d0c5a0e-3f6b-4c57-9a53-0b8f8f6c2a11";
     private readonly HttpRequestNode node = new GameObject("Http").AddComponent<HttpRequestNode>();
 
     public HttpRequestNodeTests(AppStoreFixture fixture) : base(fixture) { }
