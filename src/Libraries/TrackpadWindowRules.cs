@@ -148,11 +148,7 @@ public class TrackpadWindowRules : MonoBehaviour
 
       if (hit.HasValue)
       {
-        windowClicked = hit.Value.collider.transform.parent.gameObject.GetComponent<WindowEntity>();
-        WebviewController webviewController = windowClicked == null ? hit.Value.collider.transform.parent.parent.GetComponent<WebviewController>() : null;
-        if (webviewController != null) windowClicked = webviewController.windowEntity;
-        if (windowClicked == null) windowClicked = hit.Value.collider.transform.GetComponent<WindowEntity>();
-        if (windowClicked == null) windowClicked = hit.Value.collider.transform.parent.transform.GetChild(0).GetComponent<WindowEntity>();
+        windowClicked = WindowHelper.GetClickedWindow(hit.Value.collider);
       }
 
       if (windowClicked == null)

@@ -164,17 +164,7 @@ public class MouseWindowRules : MonoBehaviour
             WindowEntity targetWindow = windowEntity;
 
             if (hit != null) {
-                targetWindow = hit?.collider.transform.parent.gameObject.GetComponent<WindowEntity>();
-                if (targetWindow == null) {
-                    WebviewController webviewController = hit?.collider.transform.parent.parent.GetComponent<WebviewController>();
-                    targetWindow = webviewController != null ? webviewController.windowEntity : null;
-                }
-                if (targetWindow == null) {
-                    targetWindow = hit?.collider.transform.GetComponent<WindowEntity>();
-                }
-                if (targetWindow == null) {
-                    targetWindow = hit?.collider.transform.parent.transform.GetChild(0).GetComponent<WindowEntity>();
-                }
+                targetWindow = WindowHelper.GetClickedWindow(hit.Value.collider);
             }
             
             if (targetWindow == null)
