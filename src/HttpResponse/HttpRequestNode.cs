@@ -293,14 +293,6 @@ public class HttpRequestNode : MonoBehaviour
                         { "error.message", errorMessage }
                     };
 
-                    // Add response body if available
-                    if (!string.IsNullOrEmpty(responseText))
-                    {
-                        additionalData["response_body"] = responseText.Length <= 1000 
-                            ? responseText 
-                            : responseText.Substring(0, 1000) + "... (truncated)";
-                    }
-
                     // Capture the response body, truncated
                     if (!string.IsNullOrEmpty(responseText))
                     {
